@@ -9,6 +9,7 @@ internal static class ApplicationConfiguration
         // back to the classic look.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        // net48 has no Application.SetHighDpiMode: PerMonitorV2 awareness comes from App.config
+        // (DpiAwareness), which Windows Forms reads before the first window exists.
     }
 }

@@ -17,10 +17,11 @@ internal static class Installer
     private const uint SpiUpdateFlags = 0x01 | 0x02;
 
     /// <summary>
-    /// Falls back to the expected install name when the process path is unavailable.
+    /// This program's own file, not the process's (under Mono that is the runtime). Falls back to
+    /// the expected install name when the assembly has no location.
     /// </summary>
     internal static string ExePath =>
-        Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "telveRixScreensaver.scr");
+        typeof(Installer).Assembly.Location is { Length: > 0 } own ? own : Path.Combine(AppContext.BaseDirectory, "telveRixScreensaver.scr");
 
     /// <summary>The screensaver command currently registered, or null when none is set.</summary>
     internal static string? Current()

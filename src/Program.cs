@@ -70,7 +70,7 @@ internal static class Program
 
     private static (CommandMode Mode, nint Arg) ParseCommandLine(string[] argv)
     {
-        if (argv.Length == 0) return (CommandMode.Configure, nint.Zero);
+        if (argv.Length == 0) return (CommandMode.Configure, IntPtr.Zero);
 
         // Accepts every separator the platform documents: "/s", "-s", "\s", "/p 1234" and
         // "/p:1234" - the latter two forms differ between Windows releases, so being strict
@@ -97,21 +97,21 @@ internal static class Program
             var raw = (rest.Length > 0 ? rest : argv.Length > 1 ? argv[1] : "").Trim();
             return long.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var h)
                 ? (nint)h
-                : nint.Zero;
+                : IntPtr.Zero;
         }
 
         // An unknown verb opens the configure window instead of failing.
         return verb switch
         {
-            "s" => (CommandMode.Show, nint.Zero),
+            "s" => (CommandMode.Show, IntPtr.Zero),
             "p" => (CommandMode.Preview, PreviewHandle()),
-            "c" => (CommandMode.Configure, nint.Zero), // modal configure window
-            "a" => (CommandMode.Ignore, nint.Zero),
-            "install" => (CommandMode.Install, nint.Zero),
-            "uninstall" => (CommandMode.Uninstall, nint.Zero),
-            "selftest" => (CommandMode.SelfTest, nint.Zero),
-            "shot" => (CommandMode.Shot, nint.Zero),
-            _ => (CommandMode.Configure, nint.Zero),
+            "c" => (CommandMode.Configure, IntPtr.Zero), // modal configure window
+            "a" => (CommandMode.Ignore, IntPtr.Zero),
+            "install" => (CommandMode.Install, IntPtr.Zero),
+            "uninstall" => (CommandMode.Uninstall, IntPtr.Zero),
+            "selftest" => (CommandMode.SelfTest, IntPtr.Zero),
+            "shot" => (CommandMode.Shot, IntPtr.Zero),
+            _ => (CommandMode.Configure, IntPtr.Zero),
         };
     }
 
@@ -147,7 +147,7 @@ internal static class Program
                     BackColor = Color.Black,
                 };
                 cover.Show();
-                Native.SetWindowPos(cover.Handle, nint.Zero,
+                Native.SetWindowPos(cover.Handle, IntPtr.Zero,
                     monitor.Bounds.Left, monitor.Bounds.Top,
                     monitor.Bounds.Width, monitor.Bounds.Height,
                     Native.SWP_NOZORDER | Native.SWP_NOACTIVATE | Native.SWP_SHOWWINDOW);
@@ -202,7 +202,7 @@ internal static class Program
     /// area entirely: drawing outside it scribbles over the dialog around the thumbnail.</summary>
     private static int RunPreview(nint parent)
     {
-        if (parent == nint.Zero || !Native.IsWindow(parent))
+        if (parent == IntPtr.Zero || !Native.IsWindow(parent))
         {
             Host.Log("preview: no valid parent window");
             return 1;
@@ -231,7 +231,7 @@ internal static class Program
             if (Native.GetClientRect(parent, out var r) &&
                 (form.Width != r.Width || form.Height != r.Height))
             {
-                Native.SetWindowPos(form.Handle, nint.Zero, 0, 0, r.Width, r.Height,
+                Native.SetWindowPos(form.Handle, IntPtr.Zero, 0, 0, r.Width, r.Height,
                     Native.SWP_NOZORDER | Native.SWP_NOACTIVATE | Native.SWP_SHOWWINDOW);
             }
         };
@@ -418,7 +418,7 @@ internal static class Program
                 // The path is made absolute first, so a bare file name still has a directory to
                 // create.
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
-                await using var stream = File.Create(file);
+                using var stream = File.Create(file);
                 await form.Core!.CapturePreviewAsync(Microsoft.Web.WebView2.Core.CoreWebView2CapturePreviewImageFormat.Png, stream);
                 Console.WriteLine($"wrote {Path.GetFullPath(file)}");
                 exit = 0;

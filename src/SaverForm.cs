@@ -47,7 +47,7 @@ internal sealed class SaverForm : Form
         ResumeLayout(false);
     }
 
-    internal void CoverMonitor(Native.RECT r) => Native.SetWindowPos(Handle, nint.Zero,
+    internal void CoverMonitor(Native.RECT r) => Native.SetWindowPos(Handle, IntPtr.Zero,
         r.Left, r.Top, r.Width, r.Height, Native.SWP_NOZORDER | Native.SWP_NOACTIVATE | Native.SWP_SHOWWINDOW);
 
     /// <summary>Reparents this window into the Settings preview box.</summary>
@@ -61,7 +61,7 @@ internal sealed class SaverForm : Form
         Native.SetWindowLongPtr(Handle, Native.GWL_STYLE, (nint)style);
         Native.SetParent(Handle, parent);
         if (Native.GetClientRect(parent, out var r))
-            Native.SetWindowPos(Handle, nint.Zero, 0, 0, r.Width, r.Height,
+            Native.SetWindowPos(Handle, IntPtr.Zero, 0, 0, r.Width, r.Height,
                 Native.SWP_NOZORDER | Native.SWP_NOACTIVATE | Native.SWP_SHOWWINDOW);
     }
 

@@ -42,7 +42,7 @@ internal sealed class Settings
             }
         }
         catch (Exception) { /* corrupt settings must never block a screensaver from starting */ }
-        return new Settings();
+        return new Settings().Clamped();
     }
 
     internal void Save()

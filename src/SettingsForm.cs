@@ -61,7 +61,7 @@ sealed class SettingsForm : Form
         // Comfortable reading size at 100%; ClientSize below is in device pixels.
         Font = SystemFonts.MessageBoxFont ?? Font;
         // This must come before ClientSize and BuildLayout, because every S() call depends on it.
-        _dpi = DeviceDpi;
+        using (var g = CreateGraphics()) _dpi = (int)Math.Round(g.DpiX);
         ClientSize = new Size(S(980), S(646));
 
         BuildLayout();
@@ -437,8 +437,9 @@ sealed class SettingsForm : Form
             ThemeMode.Light => CoreWebView2PreferredColorScheme.Light,
             _ => CoreWebView2PreferredColorScheme.Auto,
         };
-        string query = s.PlayerQuery(live: true);
-        // The clock flag is appended here, apart from the query that PlayerQuery builds.
+        string query = s.PlayerQuery(preview: true);
+        // The preview query turns the clock off; appended last, this clock=1 is the one the player
+        // takes.
         if (_clock.Checked) query += "&clock=1";
         _thumb.CoreWebView2.Navigate(Host.PlayerUrl(query));
     }
