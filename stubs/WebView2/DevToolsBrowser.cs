@@ -12,7 +12,6 @@ internal sealed class DevToolsBrowser
     internal static string Executable => File.Exists("/usr/bin/chromium") ? "/usr/bin/chromium" : "chromium";
 
     private readonly Process _process;
-    private readonly string _profile;
     private readonly ClientWebSocket _socket = new();
     /// <summary>A WebSocket takes one sender at a time.</summary>
     private readonly SemaphoreSlim _sendLock = new(1, 1);
@@ -20,11 +19,7 @@ internal sealed class DevToolsBrowser
     private readonly ConcurrentDictionary<string, Action<string, JsonElement>> _sessions = new();
     private int _nextId;
 
-    private DevToolsBrowser(Process process, string profile)
-    {
-        _process = process;
-        _profile = profile;
-    }
+    private DevToolsBrowser(Process process) => _process = process;
 
     internal static async Task<DevToolsBrowser> StartAsync(string userDataFolder, string extraArguments)
     {
@@ -35,23 +30,27 @@ internal sealed class DevToolsBrowser
         var portFile = Path.Combine(profile, "DevToolsActivePort");
         File.Delete(portFile);
 
-        var process = Process.Start(new ProcessStartInfo(Executable,
-            $"{extraArguments} --headless --no-sandbox --no-first-run --no-default-browser-check " +
-            "--disable-background-networking --disable-component-update --disable-sync " +
+        // The shell holds the browser on a lifeline: when this program ends in any way, its end of
+        // the shell's stdin closes, and the shell ends the browser, waits for it and removes its folder.
+        var start = new ProcessStartInfo("/bin/sh",
+            $"-c \"\\\"$0\\\" \\\"$@\\\" & read _; kill $!; wait; rm -rf \\\"$TELVERIX_PROFILE\\\"\" {Executable} {extraArguments} --headless --no-sandbox " +
+            "--no-first-run --no-default-browser-check --disable-background-networking --disable-component-update --disable-sync " +
             "--use-angle=swiftshader --enable-unsafe-swiftshader --hide-scrollbars " +
             $"--remote-debugging-port=0 \"--user-data-dir={profile}\" about:blank")
         {
             UseShellExecute = false,
+            RedirectStandardInput = true,
             RedirectStandardError = true,
             RedirectStandardOutput = true,
-        }) ?? throw new InvalidOperationException("chromium did not start");
-        // Chromium writes much to stderr; an undrained pipe would stall it.
+        };
+        start.EnvironmentVariables["TELVERIX_PROFILE"] = profile;
+        var process = Process.Start(start) ?? throw new InvalidOperationException("chromium did not start");
         process.ErrorDataReceived += (_, _) => { };
         process.OutputDataReceived += (_, _) => { };
         process.BeginErrorReadLine();
         process.BeginOutputReadLine();
 
-        var browser = new DevToolsBrowser(process, profile);
+        var browser = new DevToolsBrowser(process);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => browser.Stop();
         Application.ApplicationExit += (_, _) => browser.Stop();
 
@@ -151,12 +150,8 @@ internal sealed class DevToolsBrowser
     {
         try
         {
-            if (!_process.HasExited)
-            {
-                _process.Kill();
-                _process.WaitForExit(3000);
-            }
-            Directory.Delete(_profile, recursive: true);
+            _process.StandardInput.Close();
+            if (!_process.WaitForExit(5000)) _process.Kill();
         }
         catch (Exception) { /* best effort on the way out */ }
     }
