@@ -11,7 +11,7 @@ public enum CoreWebView2PermissionState { Default, Allow, Deny }
 
 public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
 
-public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
+public enum CoreWebView2CapturePreviewImageFormat { Png }
 
 public enum CoreWebView2WebErrorStatus { Unknown, ConnectionAborted, HostNameNotResolved, OperationCanceled, UnexpectedError }
 
@@ -238,13 +238,13 @@ public sealed class CoreWebView2
 
     public async Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream)
     {
-        var bytes = await CaptureAsync(imageFormat);
+        var bytes = await CaptureAsync();
         await imageStream.WriteAsync(bytes, 0, bytes.Length);
     }
 
-    internal async Task<byte[]> CaptureAsync(CoreWebView2CapturePreviewImageFormat imageFormat = CoreWebView2CapturePreviewImageFormat.Png)
+    internal async Task<byte[]> CaptureAsync()
     {
-        var shot = await CallAsync("Page.captureScreenshot", new { format = imageFormat == CoreWebView2CapturePreviewImageFormat.Jpeg ? "jpeg" : "png" });
+        var shot = await CallAsync("Page.captureScreenshot", new { format = "png" });
         return Convert.FromBase64String(shot.GetProperty("data").GetString()!);
     }
 
@@ -293,11 +293,6 @@ public sealed class CoreWebView2
             ".js" or ".mjs" => "text/javascript",
             ".json" => "application/json",
             ".css" => "text/css",
-            ".svg" => "image/svg+xml",
-            ".png" => "image/png",
-            ".jpg" or ".jpeg" => "image/jpeg",
-            ".webp" => "image/webp",
-            ".glsl" or ".txt" => "text/plain",
             _ => "application/octet-stream",
         };
         var body = found ? File.ReadAllBytes(file) : [];
