@@ -303,8 +303,8 @@ internal static class Program
         Check("WebView2 runtime present", runtime is not null, runtime ?? "not installed");
         Check("content folder present", Host.ContentPresent, Host.ContentDir);
 
-        // PASS is recorded only when at least one background is listed. A read or parse failure
-        // records FAIL in the catch instead.
+        // PASS is recorded only when at least one background is listed; an empty list records FAIL.
+        // A read or parse failure records FAIL in the catch instead.
         var bg = 0;
         var rev = "";
         try
@@ -313,8 +313,8 @@ internal static class Program
             bg = doc.RootElement.GetProperty("backgrounds").GetArrayLength();
             rev = doc.RootElement.TryGetProperty("revision", out var r) ? r.GetString() ?? "" : "";
         }
-        catch (Exception ex) { Check("manifest.json parses", false, ex.Message); }
-        if (bg > 0) Check("manifest.json parses", true, $"{bg} backgrounds, rev {rev}");
+        catch (Exception ex) { Check("manifest.json parses", false, ex.Message); bg = -1; }
+        if (bg >= 0) Check("manifest.json parses", bg > 0, $"{bg} backgrounds, rev {rev}");
 
         Check("three.js bundled",
             File.Exists(Path.Combine(Host.ContentDir, "vendor", "three.module.min.js")),
