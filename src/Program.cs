@@ -322,7 +322,7 @@ internal static class Program
 
         var s = Settings.Load();
         // This writes the loaded, already clamped values back to the user's real settings file.
-        try { s.Save(); Check("settings round-trip", Settings.Load() is not null, Settings.Path_); }
+        try { s.Save(); Check("settings round-trip", Settings.Load() is not null, Settings.FilePath); }
         catch (Exception ex) { Check("settings round-trip", false, ex.Message); }
 
         // Without a runtime or content folder, the render probe is skipped rather than failed,

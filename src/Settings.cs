@@ -21,7 +21,7 @@ internal sealed class Settings
     internal static string Dir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "telveRix", "Screensaver");
 
-    internal static string Path_ => Path.Combine(Dir, "settings.json");
+    internal static string FilePath => Path.Combine(Dir, "settings.json");
 
     private static readonly JsonSerializerOptions JsonOpts = new()
     {
@@ -33,9 +33,9 @@ internal sealed class Settings
     {
         try
         {
-            if (File.Exists(Path_))
+            if (File.Exists(FilePath))
             {
-                var s = JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path_), JsonOpts);
+                var s = JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath), JsonOpts);
                 // This is null only for a file whose JSON is the literal null, which then falls
                 // through to defaults.
                 if (s is not null) return s.Clamped();
@@ -50,9 +50,9 @@ internal sealed class Settings
         Directory.CreateDirectory(Dir);
         // The data is written to a temporary file and moved over the old one, so an interrupted
         // save never leaves a half-written settings.json.
-        var tmp = Path_ + ".tmp";
+        var tmp = FilePath + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(this, JsonOpts));
-        File.Move(tmp, Path_, overwrite: true);
+        File.Move(tmp, FilePath, overwrite: true);
     }
 
     private Settings Clamped()

@@ -36,21 +36,21 @@ public class SettingsTests
     [Fact]
     public void Load_clamps_stored_values_and_the_first_run_defaults()
     {
-        File.Delete(Settings.Path_);
+        File.Delete(Settings.FilePath);
         var first = Settings.Load();
         Assert.Equal((0, 10, 0.5), (first.ShuffleSeconds, first.Fps, first.Dpr));
         Assert.Equal(["light", "medium"], first.Weights);
 
         Directory.CreateDirectory(Settings.Dir);
-        File.WriteAllText(Settings.Path_, """{ "ShuffleSeconds": 5, "Fps": 500, "Dpr": 9, "Weights": ["heavy", "bogus"], "Techs": null }""");
+        File.WriteAllText(Settings.FilePath, """{ "ShuffleSeconds": 5, "Fps": 500, "Dpr": 9, "Weights": ["heavy", "bogus"], "Techs": null }""");
         var stored = Settings.Load();
         Assert.Equal((10, 120, 3.0), (stored.ShuffleSeconds, stored.Fps, stored.Dpr));
         Assert.Equal(["heavy"], stored.Weights);
         Assert.Empty(stored.Techs);
 
-        File.WriteAllText(Settings.Path_, "{ corrupt");
+        File.WriteAllText(Settings.FilePath, "{ corrupt");
         Assert.Equal(10, Settings.Load().Fps);
-        File.Delete(Settings.Path_);
+        File.Delete(Settings.FilePath);
     }
 
     [Fact]
